@@ -124,7 +124,7 @@ namespace installPatches
             }
         }
 
-        static void doAsISay(string evaInstallPath) {
+        static void patchInstallation(string evaInstallPath) {
         //         remove UI folder from public
         {
                 DirectoryInfo UiPubDirectory = new DirectoryInfo(evaInstallPath + "\\public\\ui");
@@ -158,7 +158,7 @@ namespace installPatches
             {
                 WriteToLog("found node, value: " + xmlnodeEvaPath.InnerText);
                 evaInstallPath = xmlnodeEvaPath.InnerText;
-                doAsISay(evaInstallPath);
+                patchInstallation(evaInstallPath);
             }
             else
             {
@@ -170,7 +170,7 @@ namespace installPatches
                     WriteToLog("Unable to detect evasys install folder. Exiting");
                     Environment.Exit(1);
                 }
-                doAsISay(evaInstallPath);
+                patchInstallation(evaInstallPath);
             }
         }
     }
