@@ -128,10 +128,10 @@ namespace installPatches
         //         remove UI folder from public
         {
                 DirectoryInfo UiPubDirectory = new DirectoryInfo(evaInstallPath + "\\public\\ui");
-                DirectoryInfo PreStylesPubDirectory = new DirectoryInfo(evaInstallPath + "\\public\\style\\restyle\\");
+                DirectoryInfo RestylePubDirectory = new DirectoryInfo(evaInstallPath + "\\public\\style\\restyle\\");
 
                 RecursiveDelete(UiPubDirectory, true);
-                RecursiveDelete(PreStylesPubDirectory, true);
+                RecursiveDelete(RestylePubDirectory, true);
             }
 
             // extract patches files;
