@@ -102,13 +102,9 @@ namespace installPatches
                     WriteToLog(" ");
                     //        unzip patch files
 
-                    string zipPath = filename;
-                    string extractPath = evaFolder;
-
                     FastZip fastZip = new FastZip();
-                    string fileFilter = null;
 
-                    fastZip.ExtractZip(zipPath, extractPath, fileFilter);
+                    fastZip.ExtractZip(filename, evaFolder, null);
 
                     WriteToLog("done!");
                     WriteToLog(" ");
